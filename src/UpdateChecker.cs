@@ -142,9 +142,7 @@ namespace UpdateAppChecker
                     return checkByDistributive(versionInfo);
 
                 case UpdateCheckModeEm.NoCheck:
-                    // NoCheck returns null, the same value that signals no server connection, so
-                    // callers cannot tell the two apart.
-                    return null;
+                    return true;
 
                 default:
                     // NeedToInit falls here and blocks continuing; ShowNeedToInitMessage is meant
@@ -230,9 +228,9 @@ namespace UpdateAppChecker
                         , "Update check error"
                         , MessageBoxButton.OK, MessageBoxImage.Error);
                 });
+                return null;
             }
-            // Reached both when the app is already current and after a timeout, so a timeout lets
-            // startup continue instead of returning null.
+            // Reached only when the app is already current.
             return true;
         }
         private bool? checkByDistributive(UpdateCheckerOptions versionInfo)
