@@ -219,7 +219,7 @@ namespace UpdateAppChecker
                     return showNeedToUpateMessage(versions.Last());
                 }
             }
-            catch (TaskCanceledException ex)
+            catch (Exception ex) when (ex is TaskCanceledException || ex is HttpRequestException)
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
