@@ -1,11 +1,9 @@
 using System.Text;
 using System.Text.RegularExpressions;
-using Xceed.Wpf.Toolkit;
 
 using System.Net.Http;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json;
-using System.Runtime.CompilerServices;
 using System.IO;
 using System.Windows;
 using System.Threading.Tasks;
