@@ -208,7 +208,7 @@ namespace UpdateAppChecker
                 // Sorting is needed so Last() is the highest string; duplicates were already
                 // dropped above, so equal matches in the page do not matter.
                 versions.Sort();
-                // Versions are compared as plain ordinal-culture strings, which works only because
+                // Versions are compared as culture-sensitive strings, which works only because
                 // the default pattern yields fixed-width dates: "2023.04.25" < "2023.05.01". A
                 // bracket suffix sorts after its base, "2023.04.25" < "2023.04.25[2]", but "[10]"
                 // would sort before "[2]".
